@@ -43,6 +43,7 @@ namespace NationalInstruments.VeriStand.StimulusEditor
             using (Mutex clientMutex = new Mutex(false, "StimulusProfileEditorClientMutex"))
             {
                 bool createdServer = false;
+                Thread serverThread = null;
                 try
                 {
                     try
@@ -61,8 +62,7 @@ namespace NationalInstruments.VeriStand.StimulusEditor
                         if (mmf == null)
                         {
                             CommonUI.SplashScreen.Singleton.Show();
-                            StartServer();
-                            StartProcessing.Set();
+                            serverThread = StartServer();
                             createdServer = true;
                         }
                         else
@@ -83,19 +83,31 @@ namespace NationalInstruments.VeriStand.StimulusEditor
                     // The constructor calls Run(), so this line blocks until the application shuts
                     // down.
                     new App(new Uri($"pack://application:,,,/{typeof(StimulusProfileEditorUI).Assembly.GetName().Name};component/{typeof(StimulusProfileEditorUI).Name}.xaml", UriKind.Absolute));
+                    try
+                    {
+                        // Keeps later launches out until the mapping is gone, so that none opens
+                        // it while no server is left to answer.
+                        clientMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                    }
+
                     ShutdownServer.Set();
+                    serverThread.Join();
+                    clientMutex.ReleaseMutex();
                 }
             }
         }
 
-        private static void StartServer()
+        private static Thread StartServer()
         {
             Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    // Waits for Main to confirm this copy owns the shared memory, so that Current
-                    // is only touched once the server is running.
+                    // Waits until the App has been constructed, so that Current is not null when
+                    // the first command line comes in.
                     StartProcessing.WaitOne();
                     while (!CommandLinesToProcess.IsCompleted)
                     {
@@ -122,6 +134,7 @@ namespace NationalInstruments.VeriStand.StimulusEditor
             // The mapping must exist before the mutex is released, or a second launch could still
             // find no server.
             ServerInitialized.WaitOne();
+            return serverThread;
         }
 
         private static void ServerMain(object state)
@@ -206,6 +219,7 @@ namespace NationalInstruments.VeriStand.StimulusEditor
             DockSite.ActivateProduct("<SANDDOCK_LICENSE_KEY>");
             StartupUri = selection;
             DispatcherUnhandledException += UnhandledException;
+            StartProcessing.Set();
             Run();
         }
 
