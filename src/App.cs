@@ -19,7 +19,7 @@ namespace NationalInstruments.VeriStand.StimulusEditor
 {
     class App : System.Windows.Application
     {
-        private const string KExceptionWindowTitle = "An error occurred";
+        private const string ExceptionWindowTitle = "An error occurred";
         private const string MemoryMappedFileName = "National Instruments StimulusProfileEditor Memory Mapped File";
         private const int MemoryMappedFileSize = 8192;
 
@@ -246,7 +246,7 @@ namespace NationalInstruments.VeriStand.StimulusEditor
 
         private void UnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            MessageDialog.ShowException(e.Exception, KExceptionWindowTitle);
+            MessageDialog.ShowException(e.Exception, ExceptionWindowTitle);
             // Marking the exception handled keeps the application running after the dialog.
             e.Handled = true;
         }
