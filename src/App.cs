@@ -116,7 +116,7 @@ namespace NationalInstruments.VeriStand.StimulusEditor
                         // the dispatcher.
                         Current.Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            (System.Windows.Application.Current as App)?.ProcessCommandLine(commandLineInfo);
+                            (Current as App)?.ProcessCommandLine(commandLineInfo);
                             ProcessingCompleted.Set();
                         }), DispatcherPriority.Normal);
                         // Handles one command line at a time. The next Take waits until the
